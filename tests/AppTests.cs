@@ -77,7 +77,7 @@ namespace Shell.NET.ProcessStatus.Tests
 		public void RejectsCommandLineMistakes(string args)
 		{
 			var r = Run(args);
-			Assert.NotEqual(0, r.Code);
+			Assert.Equal(1, r.Code);
 			Assert.NotEqual("", r.Err);
 			Assert.Equal("", r.Out);
 		}
