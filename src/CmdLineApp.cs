@@ -110,12 +110,8 @@ namespace LR.App
 		private string ReadCmdLine(string[] args)
 		{
 			for (int i = 0; i < args.Length; i++) {
-				Option o = null;
-				foreach (Option c in m_options) {
-					if (args[i].Equals("--" + c.Name) || args[i].Equals("-" + c.ShortName)) {
-						o = c;
-					}
-				}
+				string word = args[i];
+				Option o = m_options.Find(delegate(Option c) { return word.Equals("--" + c.Name) || word.Equals("-" + c.ShortName); });
 				if (o == null) {
 					return args[i].StartsWith("-") ? "unknown option: " + args[i] : "unexpected argument: " + args[i];
 				}
