@@ -136,7 +136,13 @@ namespace Shell.NET.ProcessStatus
 		{
 			StringBuilder sb = new StringBuilder();
 			sb.AppendFormat(" {0,6:G}", p.Id);
-			sb.AppendFormat(" {0:d} {0:t}", p.StartTime);
+			try {
+				// Reading StartTime throws for processes this user cannot inspect, or one that has
+				// just exited, so the start column is left empty instead.
+				sb.AppendFormat(" {0:d} {0:t}", p.StartTime);
+			}
+			catch (Exception) {
+			}
 			// Integer division truncates, so 1536 bytes shows as 1K.
 			sb.AppendFormat(" {0,6}K", p.WorkingSet64/1024);
 			sb.AppendFormat(" {0}",p.ProcessName );
@@ -157,8 +163,14 @@ namespace Shell.NET.ProcessStatus
 				StdOut.WriteLine("MODULE = ");
 			}
 			StdOut.WriteLine("RESPONDING = {0}", (p.Responding)?1:0);
-			StdOut.WriteLine("START-DATE = {0:d}", p.StartTime);
-			StdOut.WriteLine("START-TIME = {0:t}", p.StartTime);
+			try {
+				StdOut.WriteLine("START-DATE = {0:d}", p.StartTime);
+				StdOut.WriteLine("START-TIME = {0:t}", p.StartTime);
+			}
+			catch (Exception) {
+				StdOut.WriteLine("START-DATE = ");
+				StdOut.WriteLine("START-TIME = ");
+			}
 			FormatKb("WORKING-SET", p.WorkingSet64);
 			FormatKb("PEAK-WORKING-SET", p.PeakWorkingSet64);
 			try { 
@@ -183,9 +195,17 @@ namespace Shell.NET.ProcessStatus
 			FormatKb("NONPAGED-SYSTEM-MEMORY-SIZE", p.NonpagedSystemMemorySize64);
 			FormatKb("PRIVATE-MEMORY-SIZE", p.PrivateMemorySize64);
 
-			FormatTs("TOTAL-PROCESSOR-TIME", p.TotalProcessorTime);
-			FormatTs("USER-PROCESSOR-TIME", p.UserProcessorTime);
-			FormatTs("PRIVILEDGE-PROCESSOR-TIME", p.PrivilegedProcessorTime);
+			try {
+				// The processor times can be as unreadable as StartTime.
+				FormatTs("TOTAL-PROCESSOR-TIME", p.TotalProcessorTime);
+				FormatTs("USER-PROCESSOR-TIME", p.UserProcessorTime);
+				FormatTs("PRIVILEDGE-PROCESSOR-TIME", p.PrivilegedProcessorTime);
+			}
+			catch (Exception) {
+				StdOut.WriteLine("TOTAL-PROCESSOR-TIME = ");
+				StdOut.WriteLine("USER-PROCESSOR-TIME = ");
+				StdOut.WriteLine("PRIVILEDGE-PROCESSOR-TIME = ");
+			}
 			StdOut.WriteLine("BASE-PRIORITY = {0}", p.BasePriority);
 			StdOut.WriteLine("HANDLE-COUNT = {0}", p.HandleCount);
 			StdOut.WriteLine("MAIN-WINDOW-HANDLE  = {0}", p.MainWindowHandle);
@@ -194,9 +214,8 @@ namespace Shell.NET.ProcessStatus
 		
 		private void Kill(Process process)
 		{
-			// With -t, a windowed process that refuses to close is reported and left running. If
-			// the close request succeeds, or the process has no main window, control falls through
-			// to Kill below.
+			// With -t, a windowed process is only asked to close, and one that refuses is reported
+			// and left running. A process without a main window, or any with -k, is killed below.
 			if (m_optTerminate && 					// request to close process
 				process.MainWindowHandle != IntPtr.Zero && 	// we've an window
 				!process.CloseMainWindow())			// close failed		
@@ -204,7 +223,7 @@ namespace Shell.NET.ProcessStatus
 				StdErr.WriteLine("Process {0} [pid={1}] cannot be terminated at this moment!", process.ProcessName, process.Id);
 				return;
 			}
-			if (m_optTerminate || m_optKill) 
+			if (m_optKill || process.MainWindowHandle == IntPtr.Zero) 
 			{
 				try
 				{
