@@ -250,14 +250,14 @@ namespace Shell.NET.ProcessStatus
 			StdOut.WriteLine("{0} = {1}K", title, size/1024);
 		}
 
-		private void FormatTs(string title, TimeSpan p)
+		private void FormatTs(string title, TimeSpan time)
 		{
 			// Truncates to whole minutes and never wraps hours at 24, so 1500.9 minutes prints
 			// "25:00" and 125.9 minutes prints "02:05".
-			int mins = (int)p.TotalMinutes;
-			int minu = mins % 60;
-			int hrs = mins / 60;
-			StdOut.WriteLine("{0} = {1:#00}:{2:00}", title, hrs, minu);
+			int totalMinutes = (int)time.TotalMinutes;
+			int minutes = totalMinutes % 60;
+			int hours = totalMinutes / 60;
+			StdOut.WriteLine("{0} = {1:#00}:{2:00}", title, hours, minutes);
 		}
 
 		/********/
