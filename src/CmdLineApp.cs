@@ -113,11 +113,11 @@ namespace LR.App
 				string word = args[i];
 				Option o = m_options.Find(delegate(Option c) { return word.Equals("--" + c.Name) || word.Equals("-" + c.ShortName); });
 				if (o == null) {
-					return args[i].StartsWith("-") ? "unknown option: " + args[i] : "unexpected argument: " + args[i];
+					return word.StartsWith("-") ? "unknown option: " + word : "unexpected argument: " + word;
 				}
 				if (o.HasArgument) {
 					if (++i == args.Length) {
-						return "option " + args[i - 1] + " needs a value";
+						return "option " + word + " needs a value";
 					}
 					o.Value = args[i];
 				}
